@@ -443,7 +443,7 @@ namespace FenroRio
         internal Local(string ui, Account account, Offline offline, string cacheDir)
         {
             this.offline = offline;
-            this.ui = Path.GetFullPath(ui).TrimEnd('\\');
+            this.ui = Path.GetFullPath(ui).TrimEnd(Path.DirectorySeparatorChar);
             this.account = account;
             this.cacheDir = cacheDir;
             Directory.CreateDirectory(cacheDir);
@@ -1198,10 +1198,10 @@ namespace FenroRio
             string rel = Uri.UnescapeDataString(q.Path), file = null;
             if (rel.Length > 1)
             {
-                // GetFullPath resolves ".." before the prefix test. The trailing backslash stops a
+                // GetFullPath resolves ".." before the prefix test. The trailing separator stops a
                 // sibling folder whose name starts with the UI folder's name from matching.
-                string local = Path.GetFullPath(Path.Combine(ui, rel.TrimStart('/').Replace('/', '\\')));
-                if (local.StartsWith(ui + "\\", StringComparison.OrdinalIgnoreCase) && File.Exists(local)) file = local;
+                string local = Path.GetFullPath(Path.Combine(ui, rel.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
+                if (local.StartsWith(ui + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(local)) file = local;
             }
             // Unknown /dashboard routes and any path without an extension get index.html, so the
             // page's own router can handle them.

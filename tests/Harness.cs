@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenroRio.Tests {
+  // What every test shares: its own data folder (XDG_DATA_HOME), the Welberen stand-in server as
+  // the proxy for everything but the loopback, and its certificate trusted.
+  static class Setup {
+    internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    static Setup() {
+      Environment.SetEnvironmentVariable("FENRORIO_TEST", "1");
+      ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) =>
+        cert != null && cert.Subject == "CN=welberen.tv";
+    }
+
+    internal static string Temp() {
+      var d = Path.Combine(Path.GetTempPath(), "fenrorio-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      Directory.CreateDirectory(d);
+      return d;
+    }
+
+    // A fresh data folder for the program.
+    internal static string Data() {
+      var d = Temp();
+      Environment.SetEnvironmentVariable("XDG_DATA_HOME", d);
+      return d;
+    }
+
+    internal static int FreePort() {
+      var l = new TcpListener(IPAddress.Loopback, 0);
+      l.Start();
+      int port = ((IPEndPoint)l.LocalEndpoint).Port;
+      l.Stop();
+      return port;
+    }
+
+    internal static void Until(Func<bool> done, int ms = 10000, string what = "condition") {
+      var end = DateTime.UtcNow.AddMilliseconds(ms);
+      while (!done()) {
+        if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
+        Thread.Sleep(50);
+      }
+    }
+
+    // The stand-in as the proxy for every request that is not for the loopback.
+    internal static Welberen.Server Stand(string library = null, string updates = null) {
+      var s = new Welberen.Server(library ?? Temp(), "home",
+        new Dictionary<string, string> { { "ann@example.com", "secret" } }, updates, Bin);
+      s.Start();
+      WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + s.Port, true, new[] { @"^127\.0\.0\.1$", "^localhost$" });
+      return s;
+    }
+
+    // A request to the window's loopback server, with its key cookie unless told otherwise.
+    internal static HttpWebResponse Ask(string url, string method = "GET", string body = null, string cookie = null,
+        string range = null, string host = null) {
+      var r = (HttpWebRequest)WebRequest.Create(url);
+      r.Method = method;
+      r.Proxy = null;
+      r.AllowAutoRedirect = false;
+      if (cookie != null) r.Headers["Cookie"] = cookie;
+      if (host != null) r.Host = host;
+      if (range != null) r.AddRange(long.Parse(range));
+      if (body != null) {
+        var b = Encoding.UTF8.GetBytes(body);
+        r.ContentType = "application/json";
+        using (var s = r.GetRequestStream()) s.Write(b, 0, b.Length);
+      }
+      try { return (HttpWebResponse)r.GetResponse(); }
+      catch (WebException e) { if (e.Response == null) throw; return (HttpWebResponse)e.Response; }
+    }
+
+    internal static string Text(HttpWebResponse r) {
+      using (r) using (var rd = new StreamReader(r.GetResponseStream())) return rd.ReadToEnd();
+    }
+  }
+
+  // A window made and run as Program.Main does, its page played through the WebView2 stand-in's
+  // debugging port.
+  sealed class Window : IDisposable {
+    internal readonly string Data, Profile;
+    internal MainWindow Form;
+    internal WebView2 Web;
+    readonly Thread thread;
+    readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+    TcpClient tool;
+    StreamWriter to;
+
+    internal Window(string profile = "test", string data = null) {
+      Profile = profile;
+      Data = data ?? Setup.Data();
+      Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+      int port = Setup.FreePort();
+      Environment.SetEnvironmentVariable("FENRORIO_DEBUG_PORT", port.ToString());
+      var before = Application.OpenForms.OfType<MainWindow>().ToList();
+      Exception failed = null;
+      thread = new Thread(() => { try { Program.Main(new[] { profile }); } catch (Exception e) { failed = e; } });
+      thread.SetApartmentState(ApartmentState.STA);
+      thread.Start();
+      Setup.Until(() => {
+        if (failed != null) throw new Exception("the program failed", failed);
+        return Application.OpenForms.OfType<MainWindow>().Any(f => !before.Contains(f));
+      }, 20000, "the window");
+      Form = Application.OpenForms.OfType<MainWindow>().First(f => !before.Contains(f));
+      Setup.Until(() => On(() => Form.Controls.OfType<WebView2>().Any()), 10000, "the web view");
+      Web = On(() => Form.Controls.OfType<WebView2>().First());
+      Setup.Until(() => {
+        try { tool = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; }
+      }, 20000, "the debugging port");
+      to = new StreamWriter(tool.GetStream()) { AutoFlush = true, NewLine = "\n" };
+      var from = new StreamReader(tool.GetStream());
+      new Thread(() => {
+        try { string l; while ((l = from.ReadLine()) != null) lines.Add(l); } catch (Exception) { }
+      }) { IsBackground = true }.Start();
+      try { Setup.Until(() => On(() => Web.CoreWebView2 != null && Web.CoreWebView2.DocumentTitle == "Welberen"), 20000, "the page"); }
+      catch (TimeoutException) { throw new TimeoutException("page " + On(() => Web.Source + " [" + (Web.CoreWebView2 == null ? "no core" : Web.CoreWebView2.DocumentTitle) + "] " + Form.Text + " " + Form.Visible)); }
+    }
+
+    internal T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
+    internal void On(Action a) { Form.Invoke(a); }
+
+    internal string Origin { get { return On(() => Web.Source.GetLeftPart(UriPartial.Authority)); } }
+    internal string Key {
+      get { return On(() => Web.CoreWebView2.CookieManager.GetCookiesAsync(Origin).Result.First(c => c.Name == "welberen-desk").Value); }
+    }
+    internal string Cookie { get { return "welberen-desk=" + Key; } }
+
+    // What the page does, as the stand-in's debugging port takes it.
+    internal void Send(string line) { to.WriteLine(line); }
+
+    // The next line the program wrote back that matches.
+    internal string Next(Func<string, bool> match, int ms = 10000) {
+      var end = DateTime.UtcNow.AddMilliseconds(ms);
+      string l;
+      while (lines.TryTake(out l, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+        if (match(l)) return l;
+      throw new TimeoutException("no line from the program matched");
+    }
+
+    // The close button, answered in the dialog it opens with the button of that text.
+    internal void Close(string answer = "Close") {
+      // The title buttons never take the focus, so PerformClick passes them by: the click is raised as
+      // a press of the mouse raises it.
+      var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+      Form.BeginInvoke(new Action(() => click.Invoke(Form.Controls.OfType<Button>().First(b => b.Text == "✕"), new object[] { EventArgs.Empty })));
+      Form box = null;
+      Setup.Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Welberen" && !(f is MainWindow))) != null,
+        10000, "the close prompt");
+      Setup.Until(() => (bool)box.Invoke(new Func<bool>(() => box.Visible)), 10000, "the close prompt shown");
+      box.Invoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text == answer).PerformClick()));
+    }
+
+    public void Dispose() {
+      if (thread.IsAlive && !Form.IsDisposed) Close();
+      thread.Join(20000);
+      if (tool != null) tool.Close();
+    }
+  }
+}

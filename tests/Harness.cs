@@ -93,7 +93,7 @@ namespace FenroRio.Tests {
     internal readonly string Data, Profile;
     internal MainWindow Form;
     internal WebView2 Web;
-    readonly Thread thread;
+    readonly ManualResetEvent ended = new ManualResetEvent(false);
     readonly BlockingCollection<string> lines = new BlockingCollection<string>();
     TcpClient tool;
     StreamWriter to;
@@ -106,7 +106,16 @@ namespace FenroRio.Tests {
       Environment.SetEnvironmentVariable("FENRORIO_DEBUG_PORT", port.ToString());
       var before = Application.OpenForms.OfType<MainWindow>().ToList();
       Exception failed = null;
-      thread = new Thread(() => { try { Program.Main(new[] { profile }); } catch (Exception e) { failed = e; } });
+      var thread = new Thread(() => {
+        try {
+          // Mono's WinForms posts every SynchronizationContext.Post to one control, made on the
+          // first thread that ran a window; each window's thread gets it made anew.
+          var marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+          if (marshal != null) { var c = new Control(); c.CreateControl(); marshal.SetValue(null, c); }
+          Program.Main(new[] { profile });
+        } catch (Exception e) { failed = e; }
+        finally { ended.Set(); }
+      });
       thread.SetApartmentState(ApartmentState.STA);
       thread.Start();
       Setup.Until(() => {
@@ -143,10 +152,12 @@ namespace FenroRio.Tests {
     // The next line the program wrote back that matches.
     internal string Next(Func<string, bool> match, int ms = 10000) {
       var end = DateTime.UtcNow.AddMilliseconds(ms);
-      string l;
-      while (lines.TryTake(out l, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+      string l, seen = "";
+      while (lines.TryTake(out l, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds))) {
         if (match(l)) return l;
-      throw new TimeoutException("no line from the program matched");
+        seen += "\n" + l;
+      }
+      throw new TimeoutException("no line from the program matched; passed by:" + seen);
     }
 
     // The close button, answered in the dialog it opens with the button of that text.
@@ -163,9 +174,35 @@ namespace FenroRio.Tests {
     }
 
     public void Dispose() {
-      if (thread.IsAlive && !Form.IsDisposed) Close();
-      thread.Join(20000);
+      if (!ended.WaitOne(0) && !Form.IsDisposed) Close();
+      Assert.True(ended.WaitOne(20000), "the program did not end");
       if (tool != null) tool.Close();
+    }
+  }
+}
+
+namespace FenroRio.Tests {
+  // A library for the stand-in: one film with its poster and an English subtitle, one show.
+  static class Library {
+    internal static string Make(out byte[] film) {
+      var lib = Setup.Temp();
+      film = new byte[700000];
+      new Random(7).NextBytes(film);
+      File.WriteAllBytes(Path.Combine(lib, "Film.mp4"), film);
+      File.WriteAllText(Path.Combine(lib, "Film.en.vtt"), "WEBVTT\n\n00:00.000 --> 00:01.000\nHello\n");
+      File.WriteAllBytes(Path.Combine(lib, "Film.png"), File.ReadAllBytes(Path.Combine(Setup.Bin, "splash", "000.png")));
+      Directory.CreateDirectory(Path.Combine(lib, "Show"));
+      File.WriteAllBytes(Path.Combine(lib, "Show", "Episode 1.mkv"), new byte[1000]);
+      return lib;
+    }
+
+    // Signs the window's account in through its loopback server; the film's id.
+    internal static int SignIn(string origin, string cookie) {
+      var r = Setup.Ask(origin + "/api/account/login", "POST", "{\"email\":\"ann@example.com\",\"password\":\"secret\"}", cookie);
+      Assert.Equal(200, (int)r.StatusCode);
+      r.Close();
+      var movies = Setup.Text(Setup.Ask(origin + "/api/movies", cookie: cookie));
+      return int.Parse(System.Text.RegularExpressions.Regex.Match(movies, "\"id\":(\\d+)").Groups[1].Value);
     }
   }
 }

@@ -202,7 +202,46 @@ namespace FenroRio.Tests {
       Assert.Equal(200, (int)r.StatusCode);
       r.Close();
       var movies = Setup.Text(Setup.Ask(origin + "/api/movies", cookie: cookie));
-      return int.Parse(System.Text.RegularExpressions.Regex.Match(movies, "\"id\":(\\d+)").Groups[1].Value);
+      var id = System.Text.RegularExpressions.Regex.Match(movies, "\"id\":(\\d+)");
+      return id.Success ? int.Parse(id.Groups[1].Value) : 0;
+    }
+  }
+}
+
+namespace FenroRio.Tests {
+  // Account, Offline and Local joined as MainWindow.Start joins them, in a data folder of their own.
+  sealed class Desk {
+    internal readonly string Data;
+    internal readonly Account Account;
+    internal readonly Offline Offline;
+    internal readonly Local Local;
+
+    internal Desk(string data = null) {
+      Data = data ?? Setup.Temp();
+      Account = new Account(Path.Combine(Data, "accounts", "p.dat"));
+      if (Account.SignedIn) Account.StartProbing();
+      Offline = new Offline(Path.Combine(Data, "downloads", "p"), Account);
+      Local = new Local(Path.Combine(Setup.Bin, "ui"), Account, Offline, Path.Combine(Data, "cache", "p"));
+      Local.Start(Guid.NewGuid().ToString("N"));
+    }
+
+    internal HttpWebResponse Ask(string path, string method = "GET", string body = null, string range = null) {
+      return Setup.Ask(Local.Origin + path, method, body, Local.KeyCookie + "=" + Local.Key, range);
+    }
+
+    internal string Text(string path, string method = "GET", string body = null) { return Setup.Text(Ask(path, method, body)); }
+
+    // Signs in; the film's id.
+    internal int SignIn() { return Library.SignIn(Local.Origin, Local.KeyCookie + "=" + Local.Key); }
+
+    // The film held here as a finished save leaves it.
+    internal void Hold(int id, byte[] film) {
+      var dir = Offline.DirOf(id);
+      Directory.CreateDirectory(dir);
+      File.WriteAllBytes(Path.Combine(dir, "manifest.json"), Local.Fetch("/api/files/" + id + "/offline"));
+      File.WriteAllBytes(Path.Combine(dir, "Film.mp4"), film);
+      File.WriteAllText(Path.Combine(dir, "en.vtt"), "WEBVTT\n");
+      File.WriteAllText(Path.Combine(dir, ".done"), film.Length.ToString());
     }
   }
 }

@@ -22,3 +22,29 @@ namespace FenroRio.Tests {
     }
   }
 }
+
+namespace FenroRio.Tests {
+  public class LocalServerTests {
+    static string Raw(string origin, string target, string cookie, string host = null) {
+      var u = new Uri(origin);
+      using (var c = new System.Net.Sockets.TcpClient(u.Host, u.Port)) {
+        var s = c.GetStream();
+        var head = System.Text.Encoding.ASCII.GetBytes("GET " + target + " HTTP/1.1\r\nHost: " + (host ?? u.Authority) +
+          "\r\n" + (cookie == null ? "" : "Cookie: " + cookie + "\r\n") + "\r\n");
+        s.Write(head, 0, head.Length);
+        return new StreamReader(s).ReadLine();
+      }
+    }
+
+    [Fact]
+    public void TheLoopbackServerKeepsToThePageAndItsKey() {
+      var d = new Desk();
+      string key = Local.KeyCookie + "=" + d.Local.Key;
+      Assert.Equal("HTTP/1.1 200 OK", Raw(d.Local.Origin, "/index.html", key));
+      // The program's own folder is beside ui: nothing of it is served.
+      Assert.Equal("HTTP/1.1 404 Not Found", Raw(d.Local.Origin, "/..%2FFenroRio.exe.config", key));
+      Assert.Equal("HTTP/1.1 403 Forbidden", Raw(d.Local.Origin, "/dashboard", null));
+      Assert.Equal("HTTP/1.1 403 Forbidden", Raw(d.Local.Origin, "/dashboard", key, "localhost:" + d.Local.Port));
+    }
+  }
+}

@@ -161,7 +161,9 @@ namespace FenroRio.Tests {
     }
 
     // The close button, answered in the dialog it opens with the button of that text.
+    bool closed;
     internal void Close(string answer = "Close") {
+      closed = answer == "Close";
       // The title buttons never take the focus, so PerformClick passes them by: the click is raised as
       // a press of the mouse raises it.
       var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -174,7 +176,7 @@ namespace FenroRio.Tests {
     }
 
     public void Dispose() {
-      if (!ended.WaitOne(0) && !Form.IsDisposed) Close();
+      if (!closed && !ended.WaitOne(0)) Close();
       Assert.True(ended.WaitOne(20000), "the program did not end");
       if (tool != null) tool.Close();
     }

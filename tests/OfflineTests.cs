@@ -28,6 +28,36 @@ namespace FenroRio.Tests {
       } finally { stand.Stop(); }
     }
 
+    // FENRORIO_OFFLINE is read once per program, so it is read in a domain of its own.
+    static void Forced() {
+      var d = new Desk((string)AppDomain.CurrentDomain.GetData("data"));
+      var r = d.Ask("/api/movies");
+      AppDomain.CurrentDomain.SetData("offline", r.Headers["X-Welberen-Offline"] + " " + Setup.Text(r));
+    }
+
+    [Fact]
+    public void ForcedOfflineServesWhatWasKeptWithoutAsking() {
+      byte[] film;
+      var stand = Setup.Stand(Library.Make(out film));
+      try {
+        var d = new Desk();
+        d.SignIn();
+        d.Text("/api/movies");
+        Environment.SetEnvironmentVariable("FENRORIO_OFFLINE", "1");
+        var domain = AppDomain.CreateDomain("offline", null, new AppDomainSetup { ApplicationBase = Setup.Bin });
+        try {
+          domain.SetData("data", d.Data);
+          domain.DoCallBack(Forced);
+          var got = (string)domain.GetData("offline");
+          Assert.StartsWith("1 [", got);
+          Assert.Contains("\"title\":\"Film\"", got);
+        } finally {
+          Environment.SetEnvironmentVariable("FENRORIO_OFFLINE", null);
+          AppDomain.Unload(domain);
+        }
+      } finally { stand.Stop(); }
+    }
+
     [Fact]
     public void AnAccountTheMachineNoLongerKnowsEnds() {
       var stand = Setup.Stand();

@@ -97,6 +97,7 @@ namespace FenroRio.Tests {
     readonly BlockingCollection<string> lines = new BlockingCollection<string>();
     TcpClient tool;
     StreamWriter to;
+    Control own;
 
     internal Window(string profile = "test", string data = null) {
       Profile = profile;
@@ -111,20 +112,21 @@ namespace FenroRio.Tests {
           // Mono's WinForms posts every SynchronizationContext.Post to one control, made on the
           // first thread that ran a window; each window's thread gets it made anew.
           var marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-          if (marshal != null) { var c = new Control(); c.CreateControl(); marshal.SetValue(null, c); }
+          if (marshal != null) { own = new Control(); own.CreateControl(); marshal.SetValue(null, own); }
           Program.Main(new[] { profile });
         } catch (Exception e) { failed = e; }
         finally { ended.Set(); }
       });
       thread.SetApartmentState(ApartmentState.STA);
+      thread.IsBackground = true;
       thread.Start();
       Setup.Until(() => {
         if (failed != null) throw new Exception("the program failed", failed);
         return Application.OpenForms.OfType<MainWindow>().Any(f => !before.Contains(f));
       }, 20000, "the window");
       Form = Application.OpenForms.OfType<MainWindow>().First(f => !before.Contains(f));
-      Setup.Until(() => On(() => Form.Controls.OfType<WebView2>().Any()), 10000, "the web view");
-      Web = On(() => Form.Controls.OfType<WebView2>().First());
+      Setup.Until(() => Holds(() => Form.Controls.OfType<WebView2>().Any()), 10000, "the web view");
+      Web = Form.Controls.OfType<WebView2>().First();
       Setup.Until(() => {
         try { tool = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; }
       }, 20000, "the debugging port");
@@ -133,11 +135,22 @@ namespace FenroRio.Tests {
       new Thread(() => {
         try { string l; while ((l = from.ReadLine()) != null) lines.Add(l); } catch (Exception) { }
       }) { IsBackground = true }.Start();
-      try { Setup.Until(() => On(() => Web.CoreWebView2 != null && Web.CoreWebView2.DocumentTitle == "Welberen"), 20000, "the page"); }
+      // Mono drops the handle of a form that hides its taskbar button while it loads (offscreen)
+      // and, unlike Windows, makes none anew: the window's thread makes it here, and the page is
+      // asked for again.
+      if (own != null && !(bool)own.Invoke(new Func<bool>(() => Form.IsHandleCreated))) {
+        own.Invoke(new Func<IntPtr>(() => Form.Handle));
+        var at = (Uri)own.Invoke(new Func<Uri>(() => Web.Source));
+        if (at != null) Send("navigate " + at.AbsoluteUri);
+      }
+      try { Setup.Until(() => Holds(() => Web.CoreWebView2 != null && Web.CoreWebView2.DocumentTitle == "Welberen"), 20000, "the page"); }
       catch (TimeoutException) { throw new TimeoutException("page " + On(() => Web.Source + " [" + (Web.CoreWebView2 == null ? "no core" : Web.CoreWebView2.DocumentTitle) + "] " + Form.Text + " " + Form.Visible)); }
     }
 
     internal T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
+    // Whether f holds on the window's thread; false while the window makes its handle anew, as one
+    // that hides its taskbar button does while it loads.
+    bool Holds(Func<bool> f) { try { return On(f); } catch (InvalidOperationException) { return false; } }
     internal void On(Action a) { Form.Invoke(a); }
 
     internal string Origin { get { return On(() => Web.Source.GetLeftPart(UriPartial.Authority)); } }
@@ -148,6 +161,12 @@ namespace FenroRio.Tests {
 
     // What the page does, as the stand-in's debugging port takes it.
     internal void Send(string line) { to.WriteLine(line); }
+
+    // A key pressed while the window has the focus.
+    internal void Press(Keys key) {
+      var down = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+      On(() => { down.Invoke(Form, new object[] { new KeyEventArgs(key) }); });
+    }
 
     // The next line the program wrote back that matches.
     internal string Next(Func<string, bool> match, int ms = 10000) {

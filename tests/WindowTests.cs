@@ -142,6 +142,10 @@ namespace FenroRio.Tests {
           Setup.Until(() => w.On(() => w.Form.WindowState == FormWindowState.Maximized && w.Form.Bounds == area), 5000, "the kept maximised state");
           w.Send("post max");
           Setup.Until(() => w.On(() => w.Form.WindowState == FormWindowState.Normal && w.Form.Bounds == new Rectangle(100, 100, 900, 700)), 5000, "restored");
+          w.Send("post max");
+          Setup.Until(() => w.On(() => w.Form.WindowState == FormWindowState.Maximized && w.Form.Bounds == area), 5000, "maximised");
+          w.Send("post max");
+          Setup.Until(() => w.On(() => w.Form.WindowState == FormWindowState.Normal && w.Form.Bounds == new Rectangle(100, 100, 900, 700)), 5000, "restored again");
           w.Press(Keys.F11);
           Setup.Until(() => w.On(() => w.Form.WindowState == FormWindowState.Maximized && w.Form.Bounds == Screen.PrimaryScreen.Bounds
             && !Title(w, "✕").Visible), 5000, "fullscreen");

@@ -125,7 +125,6 @@ namespace FenroRio.Tests {
         return Application.OpenForms.OfType<MainWindow>().Any(f => !before.Contains(f));
       }, 20000, "the window");
       Form = Application.OpenForms.OfType<MainWindow>().First(f => !before.Contains(f));
-      Setup.Until(() => Holds(() => Form.Controls.OfType<WebView2>().Any()), 10000, "the web view");
       Web = Form.Controls.OfType<WebView2>().First();
       Setup.Until(() => {
         try { tool = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; }
@@ -143,14 +142,11 @@ namespace FenroRio.Tests {
         var at = (Uri)own.Invoke(new Func<Uri>(() => Web.Source));
         if (at != null) Send("navigate " + at.AbsoluteUri);
       }
-      try { Setup.Until(() => Holds(() => Web.CoreWebView2 != null && Web.CoreWebView2.DocumentTitle == "Welberen"), 20000, "the page"); }
+      try { Setup.Until(() => On(() => Web.CoreWebView2 != null && Web.CoreWebView2.DocumentTitle == "Welberen"), 20000, "the page"); }
       catch (TimeoutException) { throw new TimeoutException("page " + On(() => Web.Source + " [" + (Web.CoreWebView2 == null ? "no core" : Web.CoreWebView2.DocumentTitle) + "] " + Form.Text + " " + Form.Visible)); }
     }
 
     internal T On<T>(Func<T> f) { return (T)Form.Invoke(f); }
-    // Whether f holds on the window's thread; false while the window makes its handle anew, as one
-    // that hides its taskbar button does while it loads.
-    bool Holds(Func<bool> f) { try { return On(f); } catch (InvalidOperationException) { return false; } }
     internal void On(Action a) { Form.Invoke(a); }
 
     internal string Origin { get { return On(() => Web.Source.GetLeftPart(UriPartial.Authority)); } }

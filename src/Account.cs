@@ -301,6 +301,8 @@ namespace FenroRio {
           if (status == 200 && h != null && machine != null
             && h.IndexOf("\"machine\":\"" + machine + "\"", StringComparison.OrdinalIgnoreCase) >= 0) { found = lan; break; }
         }
+        // A sign-out or another sign-in meanwhile: these answers belong to the old profile.
+        if (session != Session) return;
         // Null when no address answered, which moves traffic back to the relay.
         route = found;
         if (found != null) Reachable = true;    // answering on the LAN proves it reachable

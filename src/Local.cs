@@ -502,7 +502,8 @@ namespace FenroRio
             while (true)
             {
                 TcpClient c;
-                try { c = listener.AcceptTcpClient(); } catch (Exception) { break; }
+                // A failed accept, such as a client that reset before it was taken, loses only that one.
+                try { c = listener.AcceptTcpClient(); } catch (SocketException) { continue; } catch (Exception) { break; }
                 var th = new Thread(() => Serve(c)) { IsBackground = true };
                 th.Start();
             }
@@ -1151,7 +1152,8 @@ namespace FenroRio
                 // File.Move fails if the target exists, so it is deleted first. A reader between
                 // the two steps sees no cached answer.
                 if (File.Exists(file)) File.Delete(file);
-                File.Move(tmp, file);
+                // A writer that loses the race to another finds the target back; its own file goes.
+                try { File.Move(tmp, file); } catch (IOException) { File.Delete(tmp); }
             }
             catch (Exception) { }
         }

@@ -397,7 +397,10 @@ namespace FenroRio {
         };
         // Only the Close button returns OK; Escape, Cancel and closing the box in any other way
         // keep the window open.
-        return box.ShowDialog(this) == DialogResult.OK;
+        bool yes = box.ShowDialog(this) == DialogResult.OK;
+        // Disposing the box leaves the fonts its labels and buttons were given.
+        foreach (Control c in box.Controls) c.Font.Dispose();
+        return yes;
       }
     }
 
@@ -414,7 +417,7 @@ namespace FenroRio {
         MessageBox.Show(this,
           "Welberen needs Microsoft Edge WebView2, which could not start:\n\n" + e.Message,
           "Welberen", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        Close(); return;
+        closeAsked = true; Close(); return;
       }
       var core = web.CoreWebView2;
       // No status bar and no browser shortcuts.
@@ -441,7 +444,7 @@ namespace FenroRio {
         MessageBox.Show(this,
           "Welberen's screens are missing from its folder. Install Welberen again.",
           "Welberen", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        Close(); return;
+        closeAsked = true; Close(); return;
       }
 
       // The account file is per profile, with the profile name made safe for use as a file name.
@@ -588,7 +591,8 @@ namespace FenroRio {
         int h = Math.Min(area.Height, Math.Max(Height, (int)(ph * f) + 2 * Edge));
         var r = new Rectangle(area.X + (area.Width - w) / 2, area.Y + (area.Height - h) / 2, w, h);
         if (revealed) Bounds = r;
-        else { target = r; Size = r.Size; }
+        // Still parked: it grows leftwards, so its right edge stays off every screen.
+        else { target = r; Bounds = new Rectangle(Right - w, Top, w, h); }
       }
     }
 

@@ -496,8 +496,9 @@ namespace FenroRio
                     // Skips titles whose copy is already gone or unfinished, so a partial download
                     // is never deleted for being watched.
                     if (!Has(id)) continue;
+                    // A copy that could not be deleted keeps its watched mark, so a later sweep tries again.
                     try { Directory.Delete(DirOf(id), true); removed = true; }
-                    catch (Exception) { }
+                    catch (Exception) { continue; }
                     // Forget keeps a position still pending so the server can still receive it
                     // after the copy is deleted.
                     Forget(id);

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
+using System.Threading;
 using Xunit;
 
 namespace FenroRio.Tests {
@@ -28,6 +31,7 @@ namespace FenroRio.Tests {
     static string Raw(string origin, string target, string cookie, string host = null) {
       var u = new Uri(origin);
       using (var c = new System.Net.Sockets.TcpClient(u.Host, u.Port)) {
+        c.ReceiveTimeout = 10000;
         var s = c.GetStream();
         var head = System.Text.Encoding.ASCII.GetBytes("GET " + target + " HTTP/1.1\r\nHost: " + (host ?? u.Authority) +
           "\r\n" + (cookie == null ? "" : "Cookie: " + cookie + "\r\n") + "\r\n");
@@ -45,6 +49,21 @@ namespace FenroRio.Tests {
       Assert.Equal("HTTP/1.1 404 Not Found", Raw(d.Local.Origin, "/..%2FFenroRio.exe.config", key));
       Assert.Equal("HTTP/1.1 403 Forbidden", Raw(d.Local.Origin, "/dashboard", null));
       Assert.Equal("HTTP/1.1 403 Forbidden", Raw(d.Local.Origin, "/dashboard", key, "localhost:" + d.Local.Port));
+      // An accept that fails once, here for want of a free file handle, leaves the server answering.
+      using (var c = new System.Net.Sockets.TcpClient()) {
+        var limit = new long[2];
+        getrlimit(NoFile, limit);
+        long was = limit[0];
+        limit[0] = Enumerable.Range(0, 65536).First(fd => !File.Exists("/proc/self/fd/" + fd));
+        setrlimit(NoFile, limit);
+        try { c.Connect(IPAddress.Loopback, d.Local.Port); Thread.Sleep(300); }
+        finally { limit[0] = was; setrlimit(NoFile, limit); }
+      }
+      Assert.Equal("HTTP/1.1 200 OK", Raw(d.Local.Origin, "/index.html", key));
     }
+
+    const int NoFile = 7;   // RLIMIT_NOFILE on Linux
+    [DllImport("libc")] static extern int getrlimit(int resource, long[] limit);
+    [DllImport("libc")] static extern int setrlimit(int resource, long[] limit);
   }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -54,7 +53,8 @@ namespace FenroRio.Tests {
         var limit = new long[2];
         getrlimit(NoFile, limit);
         long was = limit[0];
-        limit[0] = Enumerable.Range(0, 65536).First(fd => !File.Exists("/proc/self/fd/" + fd));
+        // The lowest free handle becomes the limit, so the next handle asked for is refused.
+        using (var free = File.OpenRead("/dev/null")) limit[0] = (long)free.SafeFileHandle.DangerousGetHandle();
         setrlimit(NoFile, limit);
         try { c.Connect(IPAddress.Loopback, d.Local.Port); Thread.Sleep(300); }
         finally { limit[0] = was; setrlimit(NoFile, limit); }

@@ -131,7 +131,7 @@ namespace FenroRio
                 var up = (HttpWebRequest)WebRequest.Create(account.Base + target);
                 up.Method = "GET";
                 up.AllowAutoRedirect = false;
-                up.UserAgent = offline.Agent ?? "FenroRio/0.2 (Windows)";
+                up.UserAgent = offline.Agent ?? Account.Agent;
                 up.Timeout = 30000;
                 up.ReadWriteTimeout = 60000;
                 up.Headers["X-Welberen-Session"] = account.Session;
@@ -740,7 +740,7 @@ namespace FenroRio
                 }
                 if (route != null)
                 {
-                    string json = Account.Call("POST", "https://welberen.tv/_relay/" + route, body, null, out status, lang, 20000);
+                    string json = Account.Call("POST", Account.Relay + "/_relay/" + route, body, null, out status, lang, 20000);
                     if (json == null)
                     {
                         status = 503;

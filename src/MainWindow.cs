@@ -460,7 +460,7 @@ namespace FenroRio {
       this.local.StartWarming();
       // The local server's key, handed to the page as a cookie only it can send back.
       var key = core.CookieManager.CreateCookie(
-        "welberen-desk", this.local.Key, "127.0.0.1", "/");
+        Local.KeyCookie, this.local.Key, "127.0.0.1", "/");
       key.IsHttpOnly = true; key.SameSite = CoreWebView2CookieSameSiteKind.Strict;
       core.CookieManager.AddOrUpdateCookie(key);
       // The page reports dragging, maximizing, video playback, its size and when it is ready.

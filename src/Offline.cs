@@ -384,7 +384,7 @@ namespace FenroRio
             {
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(account.Base + path);
                 r.Method = "POST";
-                r.UserAgent = Agent ?? "FenroRio/0.2 (Windows)";
+                r.UserAgent = Agent ?? Account.Agent;
                 r.Timeout = 20000;
                 r.ReadWriteTimeout = 20000;
                 r.Headers["X-Welberen-Session"] = account.Session;

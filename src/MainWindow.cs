@@ -390,10 +390,10 @@ namespace FenroRio {
         box.CancelButton = cancel;
         box.Shown += delegate { cancel.Focus(); };
         box.HandleCreated += delegate {
-          int radius = 2; // round corners, the same as the native frame
+          int pref = 2; // round corners, the same as the native frame
           // Attribute 33 is the corner preference; 2 asks for round corners. The call can fail on
           // systems without it, and the failure is ignored.
-          try { DwmSetWindowAttribute(box.Handle, 33, ref radius, 4); } catch (Exception) { }
+          try { DwmSetWindowAttribute(box.Handle, 33, ref pref, 4); } catch (Exception) { }
         };
         // Only the Close button returns OK; Escape, Cancel and closing the box in any other way
         // keep the window open.
@@ -453,21 +453,21 @@ namespace FenroRio {
       if (!account.SignedIn)
         await Adopt(core);
       if (account.SignedIn) account.StartProbing();
-      var local = new Offline(Path.Combine(Program.DataDir(), "downloads", Safe(profile)), account);
-      this.local = new Local(ui, account, local,
+      var offline = new Offline(Path.Combine(Program.DataDir(), "downloads", Safe(profile)), account);
+      local = new Local(ui, account, offline,
         Path.Combine(Program.DataDir(), "cache", Safe(profile)));
-      this.local.Start(profile);
-      this.local.StartWarming();
+      local.Start(profile);
+      local.StartWarming();
       // The local server's key, handed to the page as a cookie only it can send back.
       var key = core.CookieManager.CreateCookie(
-        Local.KeyCookie, this.local.Key, "127.0.0.1", "/");
+        Local.KeyCookie, local.Key, "127.0.0.1", "/");
       key.IsHttpOnly = true; key.SameSite = CoreWebView2CookieSameSiteKind.Strict;
       core.CookieManager.AddOrUpdateCookie(key);
       // The page reports dragging, maximizing, video playback, its size and when it is ready.
       await core.AddScriptToExecuteOnDocumentCreatedAsync(
         "window.__fenroRio = 2;\n" + PageScript);
 
-      downloads = new Downloads(core, local, this.local);
+      downloads = new Downloads(core, offline, local);
       core.WebMessageReceived += delegate(object s, CoreWebView2WebMessageReceivedEventArgs e) {
         string m = null;
         // A message that is not a string is dropped.
@@ -496,7 +496,7 @@ namespace FenroRio {
         e.Cancel = true;
         OpenOutside(Outside(e.Uri));
       };
-      web.Source = new Uri(this.local.Origin + "/dashboard");
+      web.Source = new Uri(local.Origin + "/dashboard");
     }
 
     // Only about, data and blob addresses and the dashboard pages this window serves on the

@@ -84,17 +84,17 @@ namespace FenroRio
             long size = -1, expect = -1;
             try
             {
-                // If .done cannot be parsed, expect stays 0 and the match above only fires for an
+                // If .done cannot be parsed, expect stays 0 and the match below only fires for an
                 // empty file, so the largest video is used.
                 long.TryParse(File.ReadAllText(Path.Combine(dir, ".done")).Trim(), out expect);
                 foreach (string f in Directory.GetFiles(dir))
                 {
                     if (Array.IndexOf(Video, Path.GetExtension(f).ToLowerInvariant()) < 0) continue;
-                    long now = new FileInfo(f).Length;
+                    long length = new FileInfo(f).Length;
                     // A file whose length matches the size in .done is the finished copy and wins
                     // at once; otherwise the largest video file is the fallback.
-                    if (now == expect) return f;
-                    if (now > size) { biggest = f; size = now; }
+                    if (length == expect) return f;
+                    if (length > size) { biggest = f; size = length; }
                 }
             }
             catch (Exception) { }
@@ -523,19 +523,19 @@ namespace FenroRio
 
         Dictionary<string, Dictionary<string, object>> ReadPositions()
         {
-            Dictionary<string, Dictionary<string, object>> outp =
+            Dictionary<string, Dictionary<string, object>> loaded =
                 new Dictionary<string, Dictionary<string, object>>();
             Dictionary<string, object> all = ReadJson(Path.Combine(root, "positions.json"));
-            if (all == null) return outp;
+            if (all == null) return loaded;
             foreach (KeyValuePair<string, object> kv in all)
             {
                 Dictionary<string, object> p = kv.Value as Dictionary<string, object>;
                 int i;
                 // Entries whose key is not an integer id are dropped, since Sweep and Flush parse
                 // every key with int.Parse.
-                if (p != null && int.TryParse(kv.Key, out i)) outp[kv.Key] = p;
+                if (p != null && int.TryParse(kv.Key, out i)) loaded[kv.Key] = p;
             }
-            return outp;
+            return loaded;
         }
 
         void WritePositions()

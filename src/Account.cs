@@ -179,9 +179,9 @@ namespace FenroRio {
       Save();
       StartProbing();
       // The session and base stay in this process; only the user object goes back to the caller.
-      Dictionary<String, Object> out_ = new Dictionary<String, Object>();
-      out_["user"] = user;
-      return json.Serialize(out_);
+      Dictionary<String, Object> answer = new Dictionary<String, Object>();
+      answer["user"] = user;
+      return json.Serialize(answer);
     }
 
     internal void SignOut() {
@@ -290,11 +290,11 @@ namespace FenroRio {
         // Every address this machine has been seen at, the last one that answered first.
         // It has to name this machine in its health, or another device's server would be taken
         // for ours.
-        List<String> route_ = new List<String>();
-        if (lanUrl != null) route_.Add(lanUrl);
-        foreach (String a in lanUrls) if (!route_.Contains(a)) route_.Add(a);
+        List<String> candidates = new List<String>();
+        if (lanUrl != null) candidates.Add(lanUrl);
+        foreach (String a in lanUrls) if (!candidates.Contains(a)) candidates.Add(a);
         String found = null;
-        foreach (String lan in route_) {
+        foreach (String lan in candidates) {
           // Sent without the session so it never reaches an address not yet proven to be this
           // machine; the short timeout keeps dead addresses cheap.
           String h = Call("GET", lan + "/api/health", null, null, out status, null, 1500);

@@ -550,7 +550,7 @@ namespace FenroRio
 
         private static Req ReadHead(Stream s)
         {
-            var line = new MemoryStream();
+            var head = new MemoryStream();
             int prev = 0, b;
             // The blank line closing the request, taken one byte at a time:
             // browsers do not send a body on GET, and a request too large
@@ -559,12 +559,12 @@ namespace FenroRio
             {
                 b = s.ReadByte();
                 if (b < 0) return null;
-                line.WriteByte((byte)b);
+                head.WriteByte((byte)b);
                 // A head over 64 KB is dropped without an answer rather than read further.
-                if (line.Length > 64 * 1024) return null;
+                if (head.Length > 64 * 1024) return null;
                 prev = prev << 8 | b;
             }
-            var lines = Encoding.ASCII.GetString(line.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            var lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
             var rl = lines[0].Split(' ');
             if (rl.Length < 3) return null;
             var q = new Req { Method = rl[0].ToUpperInvariant(), Target = rl[1] };

@@ -28,7 +28,7 @@ namespace FenroRio {
     // and that is where traffic goes.
     private volatile string route;
     internal volatile bool Reachable = true;
-    private System.Threading.Timer probeTimer;
+    private Timer probeTimer;
     private long lastKick;
     private int probing;
 

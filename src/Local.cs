@@ -56,7 +56,7 @@ namespace FenroRio
         /// Where to append what happened, for diagnosing one machine. Unset in
         /// normal use, so this does nothing and costs nothing.
         /// </summary>
-        private static readonly string LogFile = System.Environment.GetEnvironmentVariable("FENRORIO_LOG");
+        private static readonly string LogFile = Environment.GetEnvironmentVariable("FENRORIO_LOG");
         private static readonly object logGate = new object();
 
         /// <summary>A poster named in a list.</summary>

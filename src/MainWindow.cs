@@ -551,7 +551,7 @@ namespace FenroRio {
         bool up = m == "bright:up";
         Brightness.Step(up, delegate(int level) {
           // Back on the window's thread before talking to the page.
-          BeginInvoke((Delegate)new Action(delegate {
+          BeginInvoke(new Action(delegate {
             try {
               web.CoreWebView2.PostWebMessageAsJson(
                 "{\"t\":\"bright\",\"level\":" + level + "}");
